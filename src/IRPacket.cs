@@ -1,0 +1,260 @@
+namespace IRcmd
+{
+    using System;
+    using System.Collections.Generic;
+    using System.Globalization;
+    using System.IO;
+
+    /// <summary>
+    /// One IR frame: pulse timings for header, data 1, data 0 and trailer, a bit count in len, and
+    /// the bits packed into data.
+    /// </summary>
+    public class IRPacket
+    {
+        public byte[] data;
+        public int data0_h;
+        public int data0_l;
+        public int data1_h;
+        public int data1_l;
+        public int header_h;
+        public int header_l;
+        public int len;
+        public int trailer_h;
+        public int trailer_l;
+
+        public IRPacket()
+        {
+            this.header_h = this.header_l = this.data1_h = this.data1_l = this.data0_h = this.data0_l = this.trailer_h = this.trailer_l = this.len = 0;
+            this.data = null;
+        }
+
+        /// <summary>
+        /// Sets len and sizes data to hold that many bits; any earlier contents of data are lost.
+        /// </summary>
+        public void alloc_data(int bits)
+        {
+            this.len = bits;
+            this.data = new byte[this.bytes()];
+        }
+
+        public int bytes()
+        {
+            // Rounds bits up to whole bytes: 1..8 gives 1, 9 gives 2, 400 gives 50. len 0 also
+            // gives 1.
+            return (((this.len - 1) / 8) + 1);
+        }
+
+        /// <summary>
+        /// Byte-wise sum, wrapping modulo 256, of every byte that send puts on the wire after the
+        /// leading 0xff. The header fields add their high and low bytes; the other timing fields
+        /// are used as single bytes. Any change must keep it in step with that wire layout and with
+        /// the board.
+        /// </summary>
+        public byte checksum()
+        {
+            byte num = (byte) ((byte) ((byte) ((byte) ((byte) ((byte) ((byte) ((byte) ((byte) ((byte) ((this.header_h / 0x100) + (this.header_h & 0xff)) + (this.header_l / 0x100)) + (this.header_l & 0xff)) + this.data1_h) + this.data1_l) + this.data0_h) + this.data0_l) + this.trailer_h) + this.trailer_l));
+            num = (byte) (num + ((byte) (this.len >> 8)));
+            num = (byte) (num + ((byte) (this.len & 0xff)));
+            for (int i = 0; i < this.bytes(); i++)
+            {
+                num = (byte) (num + this.data[i]);
+            }
+            return num;
+        }
+
+        /// <summary>
+        /// Reads one record of exactly 11 lines: the magic line, nine "NAME: value" lines in fixed
+        /// order, then one line of hex data bytes. Returns null as soon as the input runs out, so a
+        /// cut-off last record is dropped without notice.
+        /// </summary>
+        private static IRPacket load_one(TextReader sr)
+        {
+            IRPacket packet = new IRPacket();
+            int num = 0;
+            while (num < 11)
+            {
+                string str = sr.ReadLine();
+                if (str == null)
+                {
+                    return null;
+                }
+                switch (num)
+                {
+                    case 0:
+                        // A wrong magic line closes the reader before throwing, so the caller's
+                        // reader is unusable afterwards.
+                        if (str != "IPPACKET001")
+                        {
+                            sr.Close();
+                            throw new Exception("Invalid format");
+                        }
+                        break;
+
+                    case 1:
+                    {
+                        char[] separator = new char[] { ':', ' ' };
+                        // Splitting "HH:1234 " on ':' and ' ' gives "HH", "1234", "", and the
+                        // value is item 1. The label itself is never checked, so the order of the
+                        // lines decides which field gets each value.
+                        packet.header_h = int.Parse(str.Split(separator)[1]);
+                        break;
+                    }
+                    case 2:
+                    {
+                        char[] chArray2 = new char[] { ':', ' ' };
+                        packet.header_l = int.Parse(str.Split(chArray2)[1]);
+                        break;
+                    }
+                    case 3:
+                    {
+                        char[] chArray3 = new char[] { ':', ' ' };
+                        packet.data1_h = int.Parse(str.Split(chArray3)[1]);
+                        break;
+                    }
+                    case 4:
+                    {
+                        char[] chArray4 = new char[] { ':', ' ' };
+                        packet.data1_l = int.Parse(str.Split(chArray4)[1]);
+                        break;
+                    }
+                    case 5:
+                    {
+                        char[] chArray5 = new char[] { ':', ' ' };
+                        packet.data0_h = int.Parse(str.Split(chArray5)[1]);
+                        break;
+                    }
+                    case 6:
+                    {
+                        char[] chArray6 = new char[] { ':', ' ' };
+                        packet.data0_l = int.Parse(str.Split(chArray6)[1]);
+                        break;
+                    }
+                    case 7:
+                    {
+                        char[] chArray7 = new char[] { ':', ' ' };
+                        packet.trailer_h = int.Parse(str.Split(chArray7)[1]);
+                        break;
+                    }
+                    case 8:
+                    {
+                        char[] chArray8 = new char[] { ':', ' ' };
+                        packet.trailer_l = int.Parse(str.Split(chArray8)[1]);
+                        break;
+                    }
+                    case 9:
+                    {
+                        char[] chArray9 = new char[] { ':', ' ' };
+                        packet.len = int.Parse(str.Split(chArray9)[1]);
+                        // Data must be sized here before line 10 fills it, so the LEN line has to
+                        // come before the data line.
+                        packet.alloc_data(packet.len);
+                        break;
+                    }
+                    case 10:
+                    {
+                        char[] chArray10 = new char[] { ' ' };
+                        string[] strArray10 = str.Split(chArray10);
+                        // The data line must hold at least bytes() two-digit hex tokens separated
+                        // by single spaces; extra tokens are ignored.
+                        for (int i = 0; i < packet.bytes(); i++)
+                        {
+                            packet.data[i] = byte.Parse(strArray10[i], NumberStyles.HexNumber);
+                        }
+                        break;
+                    }
+                }
+                num++;
+            }
+            return packet;
+        }
+
+        /// <summary>
+        /// Returns null rather than an empty array when the file holds no records.
+        /// </summary>
+        public static IRPacket[] load(string fname)
+        {
+            List<IRPacket> list = new List<IRPacket>();
+            StreamReader sr = new StreamReader(fname);
+            IRPacket item;
+            while ((item = load_one(sr)) != null)
+            {
+                list.Add(item);
+            }
+            sr.Close();
+            if (list.Count == 0)
+            {
+                return null;
+            }
+            return list.ToArray();
+        }
+
+        public void save(string fname)
+        {
+            TextWriter w = new StreamWriter(fname);
+            this.save(w);
+            w.Close();
+        }
+
+        /// <summary>
+        /// Writes a record in the layout load_one reads back. ToString ends the data line with a
+        /// space, which the parser allows.
+        /// </summary>
+        public void save(TextWriter w)
+        {
+            w.Write("IPPACKET001\n");
+            w.Write(this.ToString());
+            w.Write("\n");
+        }
+
+        public static void save(string fname, IRPacket[] ps)
+        {
+            TextWriter w = new StreamWriter(fname);
+            foreach (IRPacket packet in ps)
+            {
+                packet.save(w);
+            }
+            w.Close();
+        }
+
+        /// <summary>
+        /// Each field line ends with " \n", which lets the parser's space split leave the number as
+        /// item 1.
+        /// </summary>
+        public override string ToString()
+        {
+            string str = "";
+            object obj2 = str;
+            object[] objArray1 = new object[] { obj2, "HH:", this.header_h, " \n" };
+            str = string.Concat(objArray1);
+            obj2 = str;
+            objArray1 = new object[] { obj2, "HL:", this.header_l, " \n" };
+            str = string.Concat(objArray1);
+            obj2 = str;
+            objArray1 = new object[] { obj2, "D1H:", this.data1_h, " \n" };
+            str = string.Concat(objArray1);
+            obj2 = str;
+            objArray1 = new object[] { obj2, "D1L:", this.data1_l, " \n" };
+            str = string.Concat(objArray1);
+            obj2 = str;
+            objArray1 = new object[] { obj2, "D0H:", this.data0_h, " \n" };
+            str = string.Concat(objArray1);
+            obj2 = str;
+            objArray1 = new object[] { obj2, "D0L:", this.data0_l, " \n" };
+            str = string.Concat(objArray1);
+            obj2 = str;
+            objArray1 = new object[] { obj2, "TH:", this.trailer_h, " \n" };
+            str = string.Concat(objArray1);
+            obj2 = str;
+            objArray1 = new object[] { obj2, "TL:", this.trailer_l, " \n" };
+            str = string.Concat(objArray1);
+            obj2 = str;
+            objArray1 = new object[] { obj2, "LEN:", this.len, " \n" };
+            str = string.Concat(objArray1);
+            for (int i = 0; i < this.bytes(); i++)
+            {
+                str = str + this.data[i].ToString("X2") + " ";
+            }
+            return str;
+        }
+    }
+}
