@@ -174,7 +174,7 @@ namespace IRcmd
         public static IRPacket[] load(string fname)
         {
             List<IRPacket> list = new List<IRPacket>();
-            StreamReader sr = new StreamReader(fname);
+            using StreamReader sr = new StreamReader(fname);
             IRPacket item;
             while ((item = load_one(sr)) != null)
             {
@@ -190,7 +190,7 @@ namespace IRcmd
 
         public void save(string fname)
         {
-            TextWriter w = new StreamWriter(fname);
+            using TextWriter w = new StreamWriter(fname);
             this.save(w);
             w.Close();
         }
@@ -208,7 +208,7 @@ namespace IRcmd
 
         public static void save(string fname, IRPacket[] ps)
         {
-            TextWriter w = new StreamWriter(fname);
+            using TextWriter w = new StreamWriter(fname);
             foreach (IRPacket packet in ps)
             {
                 packet.save(w);

@@ -27,7 +27,7 @@ namespace IRcmd
                 {
                     // 0x4b00 is 19200 baud, 8 data bits, no parity, one stop bit; the board must
                     // use the same settings.
-                    SerialPort port = new SerialPort(args[0], 0x4b00, Parity.None, 8, StopBits.One);
+                    using SerialPort port = new SerialPort(args[0], 0x4b00, Parity.None, 8, StopBits.One);
                     port.Open();
                     IRPacket[] ps = IRPacket.load(args[1]);
                     // Packets go out in reverse of their order in the file. A file with no packets
