@@ -57,17 +57,7 @@ namespace IRBoard
         private static byte[] read(Stream input, int n)
         {
             byte[] buffer = new byte[n];
-            int got = 0;
-            while (got < n)
-            {
-                int k = input.Read(buffer, got, n - got);
-                if (k <= 0)
-                {
-                    return null;
-                }
-                got += k;
-            }
-            return buffer;
+            return (input.ReadAtLeast(buffer, n, false) == n) ? buffer : null;
         }
     }
 }
