@@ -223,33 +223,15 @@ namespace IRcmd
         public override string ToString()
         {
             string str = "";
-            object obj2 = str;
-            object[] objArray1 = new object[] { obj2, "HH:", this.header_h, " \n" };
-            str = string.Concat(objArray1);
-            obj2 = str;
-            objArray1 = new object[] { obj2, "HL:", this.header_l, " \n" };
-            str = string.Concat(objArray1);
-            obj2 = str;
-            objArray1 = new object[] { obj2, "D1H:", this.data1_h, " \n" };
-            str = string.Concat(objArray1);
-            obj2 = str;
-            objArray1 = new object[] { obj2, "D1L:", this.data1_l, " \n" };
-            str = string.Concat(objArray1);
-            obj2 = str;
-            objArray1 = new object[] { obj2, "D0H:", this.data0_h, " \n" };
-            str = string.Concat(objArray1);
-            obj2 = str;
-            objArray1 = new object[] { obj2, "D0L:", this.data0_l, " \n" };
-            str = string.Concat(objArray1);
-            obj2 = str;
-            objArray1 = new object[] { obj2, "TH:", this.trailer_h, " \n" };
-            str = string.Concat(objArray1);
-            obj2 = str;
-            objArray1 = new object[] { obj2, "TL:", this.trailer_l, " \n" };
-            str = string.Concat(objArray1);
-            obj2 = str;
-            objArray1 = new object[] { obj2, "LEN:", this.len, " \n" };
-            str = string.Concat(objArray1);
+            str = str + "HH:" + this.header_h + " \n";
+            str = str + "HL:" + this.header_l + " \n";
+            str = str + "D1H:" + this.data1_h + " \n";
+            str = str + "D1L:" + this.data1_l + " \n";
+            str = str + "D0H:" + this.data0_h + " \n";
+            str = str + "D0L:" + this.data0_l + " \n";
+            str = str + "TH:" + this.trailer_h + " \n";
+            str = str + "TL:" + this.trailer_l + " \n";
+            str = str + "LEN:" + this.len + " \n";
             for (int i = 0; i < this.bytes(); i++)
             {
                 str = str + this.data[i].ToString("X2") + " ";
