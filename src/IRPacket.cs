@@ -70,6 +70,7 @@ namespace IRcmd
         private static IRPacket load_one(TextReader sr)
         {
             IRPacket packet = new IRPacket();
+            char[] separator = new char[] { ':', ' ' };
             int num = 0;
             while (num < 11)
             {
@@ -92,7 +93,6 @@ namespace IRcmd
 
                     case 1:
                     {
-                        char[] separator = new char[] { ':', ' ' };
                         // Splitting "HH:1234 " on ':' and ' ' gives "HH", "1234", "", and the
                         // value is item 1. The label itself is never checked, so the order of the
                         // lines decides which field gets each value.
@@ -101,50 +101,42 @@ namespace IRcmd
                     }
                     case 2:
                     {
-                        char[] chArray2 = new char[] { ':', ' ' };
-                        packet.header_l = int.Parse(str.Split(chArray2)[1]);
+                        packet.header_l = int.Parse(str.Split(separator)[1]);
                         break;
                     }
                     case 3:
                     {
-                        char[] chArray3 = new char[] { ':', ' ' };
-                        packet.data1_h = int.Parse(str.Split(chArray3)[1]);
+                        packet.data1_h = int.Parse(str.Split(separator)[1]);
                         break;
                     }
                     case 4:
                     {
-                        char[] chArray4 = new char[] { ':', ' ' };
-                        packet.data1_l = int.Parse(str.Split(chArray4)[1]);
+                        packet.data1_l = int.Parse(str.Split(separator)[1]);
                         break;
                     }
                     case 5:
                     {
-                        char[] chArray5 = new char[] { ':', ' ' };
-                        packet.data0_h = int.Parse(str.Split(chArray5)[1]);
+                        packet.data0_h = int.Parse(str.Split(separator)[1]);
                         break;
                     }
                     case 6:
                     {
-                        char[] chArray6 = new char[] { ':', ' ' };
-                        packet.data0_l = int.Parse(str.Split(chArray6)[1]);
+                        packet.data0_l = int.Parse(str.Split(separator)[1]);
                         break;
                     }
                     case 7:
                     {
-                        char[] chArray7 = new char[] { ':', ' ' };
-                        packet.trailer_h = int.Parse(str.Split(chArray7)[1]);
+                        packet.trailer_h = int.Parse(str.Split(separator)[1]);
                         break;
                     }
                     case 8:
                     {
-                        char[] chArray8 = new char[] { ':', ' ' };
-                        packet.trailer_l = int.Parse(str.Split(chArray8)[1]);
+                        packet.trailer_l = int.Parse(str.Split(separator)[1]);
                         break;
                     }
                     case 9:
                     {
-                        char[] chArray9 = new char[] { ':', ' ' };
-                        packet.len = int.Parse(str.Split(chArray9)[1]);
+                        packet.len = int.Parse(str.Split(separator)[1]);
                         // Data must be sized here before line 10 fills it, so the LEN line has to
                         // come before the data line.
                         packet.alloc_data(packet.len);
@@ -152,13 +144,13 @@ namespace IRcmd
                     }
                     case 10:
                     {
-                        char[] chArray10 = new char[] { ' ' };
-                        string[] strArray10 = str.Split(chArray10);
+                        char[] space = new char[] { ' ' };
+                        string[] tokens = str.Split(space);
                         // The data line must hold at least bytes() two-digit hex tokens separated
                         // by single spaces; extra tokens are ignored.
                         for (int i = 0; i < packet.bytes(); i++)
                         {
-                            packet.data[i] = byte.Parse(strArray10[i], NumberStyles.HexNumber);
+                            packet.data[i] = byte.Parse(tokens[i], NumberStyles.HexNumber);
                         }
                         break;
                     }
