@@ -52,7 +52,7 @@ namespace IRcmd
         /// </summary>
         public byte checksum()
         {
-            byte num = (byte) ((byte) ((byte) ((byte) ((byte) ((byte) ((byte) ((byte) ((byte) ((byte) ((this.header_h / 0x100) + (this.header_h & 0xff)) + (this.header_l / 0x100)) + (this.header_l & 0xff)) + this.data1_h) + this.data1_l) + this.data0_h) + this.data0_l) + this.trailer_h) + this.trailer_l));
+            byte num = (byte) ((this.header_h / 0x100) + (this.header_h & 0xff) + (this.header_l / 0x100) + (this.header_l & 0xff) + this.data1_h + this.data1_l + this.data0_h + this.data0_l + this.trailer_h + this.trailer_l);
             num = (byte) (num + ((byte) (this.len >> 8)));
             num = (byte) (num + ((byte) (this.len & 0xff)));
             for (int i = 0; i < this.bytes(); i++)
