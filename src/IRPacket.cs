@@ -52,14 +52,14 @@ namespace IRcmd
         /// </summary>
         public byte checksum()
         {
-            byte num = (byte) ((this.header_h / 0x100) + (this.header_h & 0xff) + (this.header_l / 0x100) + (this.header_l & 0xff) + this.data1_h + this.data1_l + this.data0_h + this.data0_l + this.trailer_h + this.trailer_l);
-            num = (byte) (num + ((byte) (this.len >> 8)));
-            num = (byte) (num + ((byte) (this.len & 0xff)));
+            byte sum = (byte) ((this.header_h / 0x100) + (this.header_h & 0xff) + (this.header_l / 0x100) + (this.header_l & 0xff) + this.data1_h + this.data1_l + this.data0_h + this.data0_l + this.trailer_h + this.trailer_l);
+            sum = (byte) (sum + ((byte) (this.len >> 8)));
+            sum = (byte) (sum + ((byte) (this.len & 0xff)));
             for (int i = 0; i < this.bytes(); i++)
             {
-                num = (byte) (num + this.data[i]);
+                sum = (byte) (sum + this.data[i]);
             }
-            return num;
+            return sum;
         }
 
         /// <summary>
@@ -71,15 +71,15 @@ namespace IRcmd
         {
             IRPacket packet = new IRPacket();
             char[] separator = new char[] { ':', ' ' };
-            int num = 0;
-            while (num < 11)
+            int line = 0;
+            while (line < 11)
             {
                 string str = sr.ReadLine();
                 if (str == null)
                 {
                     return null;
                 }
-                switch (num)
+                switch (line)
                 {
                     case 0:
                         // A wrong magic line closes the reader before throwing, so the caller's
@@ -155,7 +155,7 @@ namespace IRcmd
                         break;
                     }
                 }
-                num++;
+                line++;
             }
             return packet;
         }
@@ -167,10 +167,10 @@ namespace IRcmd
         {
             List<IRPacket> list = new List<IRPacket>();
             using StreamReader sr = new StreamReader(fname);
-            IRPacket item;
-            while ((item = load_one(sr)) != null)
+            IRPacket packet;
+            while ((packet = load_one(sr)) != null)
             {
-                list.Add(item);
+                list.Add(packet);
             }
             sr.Close();
             if (list.Count == 0)

@@ -78,9 +78,9 @@ namespace IRcmd
             }
             byte[] buffer = new byte[this.port.BytesToRead];
             this.port.Read(buffer, 0, buffer.Length);
-            foreach (byte num in buffer)
+            foreach (byte b in buffer)
             {
-                this.fifo.Enqueue(num);
+                this.fifo.Enqueue(b);
             }
             return buffer.Length;
         }
@@ -116,8 +116,8 @@ namespace IRcmd
             {
                 return null;
             }
-            byte num2 = this.read_byte();
-            if (num2 != 0xff)
+            byte start = this.read_byte();
+            if (start != 0xff)
             {
                 return null;
             }
@@ -137,8 +137,8 @@ namespace IRcmd
             {
                 p.data[i] = this.read_byte();
             }
-            byte num6 = this.read_byte();
-            if (num6 != p.checksum())
+            byte sum = this.read_byte();
+            if (sum != p.checksum())
             {
                 throw new Exception("checksum error");
             }
@@ -178,8 +178,8 @@ namespace IRcmd
             {
                 list.Add(p.data[i]);
             }
-            byte item = p.checksum();
-            list.Add(item);
+            byte sum = p.checksum();
+            list.Add(sum);
             try
             {
                 if (chk_ack)
@@ -191,7 +191,7 @@ namespace IRcmd
                 this.fifo.Clear();
                 this.port.Write(list.ToArray(), 0, list.Count);
                 // The board acknowledges by echoing the frame's checksum byte.
-                if (chk_ack && (this.read_byte() != item))
+                if (chk_ack && (this.read_byte() != sum))
                 {
                     throw new Exception("Check sum does not match.");
                 }

@@ -33,13 +33,13 @@ namespace IRcmd
                     // Packets go out in reverse of their order in the file. A file with no packets
                     // makes load return null, and this throws into the catch below.
                     Array.Reverse(ps);
-                    IRShield ishield = new IRShield(port);
+                    IRShield shield = new IRShield(port);
                     foreach (IRPacket packet in ps)
                     {
                         Console.WriteLine("\r\n" + packet.ToString());
                         // send returns -1 when the echoed checksum is wrong or the read times out,
                         // so only a negative result is an error.
-                        if (ishield.send(packet, true) < 0)
+                        if (shield.send(packet, true) < 0)
                         {
                             Console.WriteLine("=>Error");
                         }
